@@ -1,0 +1,7 @@
+namespace WelraRix.Eftpos.PayXCloudLink.Models.PayX
+{
+    public class ErrorResponse
+    {
+        public string error { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace WelraRix.Eftpos.PayXCloudLink.Models.PayX
+{
+    public class MerchantEntry
+    {
+        public string Id { get; set; }
+        public string Mode { get; set; }
+    }
+}
