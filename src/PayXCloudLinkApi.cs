@@ -395,6 +395,9 @@ namespace WelraRix.Eftpos.PayXCloudLink
                         ShowStatus(ibisResponse, "Trying to retrieve transaction: " + argument.IbisTxnRef + ". Currently not found.");
                         OnLog("Setting timeout on and continuing to call in loop.", argument.IsRecovery);
                         argument.UseTimeout = true;
+                        ibisResponse.IsTransactionComplete = false;
+                        Thread.Sleep(this.PollIntervalMs);
+                        waitForResponse = stopwatch.Elapsed.TotalSeconds <= this.MaxWaitPollSeconds;
                         continue;
                     }
 
@@ -422,6 +425,8 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 }
                 else
                 {
+                    ibisResponse.ReceiptText = ExtractReceiptText(terminalDataResponse?.data?.Response?.Transaction?.ReceiptData);
+
                     if (!string.IsNullOrWhiteSpace(ibisResponse.ReceiptText) && ibisResponse.ReceiptText != lastReceiptText)
                     {
                         lastReceiptText = ibisResponse.ReceiptText;

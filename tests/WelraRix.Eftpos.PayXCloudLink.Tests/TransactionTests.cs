@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 
 namespace WelraRix.Eftpos.PayXCloudLink.Tests
@@ -18,6 +19,39 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
                 Assert.Contains("AMOUNT\t12.34", outcome.ReceiptText);
                 Assert.Contains("TOTAL\t12.84", outcome.ReceiptText);
                 Assert.NotEmpty(session.Statuses);
+            }
+        }
+
+        [Fact]
+        public void Refund_MerchantCopyAwaitingSignature_ReachesThePosOnce()
+        {
+            using (var session = new StubSession())
+            {
+                var outcome = session.Run(c => c.Refund(5m, "REFUND-1", 1));
+
+                Assert.True(outcome.IsTransactionSuccessful, outcome.ErrorMsg);
+                Assert.Contains("CUSTOMER COPY\tREFUND", outcome.ReceiptText);
+                var receipt = Assert.Single(session.Receipts);
+                Assert.Contains("MERCHANT COPY\tREFUND", receipt);
+                Assert.Contains("SIGNATURE REQUIRED", receipt);
+            }
+        }
+
+        [Fact]
+        public void Recover_OfAnEarlierTransaction_GivesUpAfterMaxWait()
+        {
+            using (var session = new StubSession())
+            {
+                session.Run(c => c.Purchase(1m, 0m, 0m, "SALE-A", 1));
+                session.Run(c => c.Purchase(2m, 0m, 0m, "SALE-B", 2));
+
+                var stopwatch = Stopwatch.StartNew();
+                var outcome = session.Run(c => c.Recover("SALE-A"));
+
+                Assert.InRange(stopwatch.Elapsed.TotalSeconds, 1, 5);
+                Assert.True(outcome.IsRecovery);
+                Assert.False(outcome.IsTransactionComplete);
+                Assert.False(outcome.IsTransactionSuccessful);
             }
         }
     }
