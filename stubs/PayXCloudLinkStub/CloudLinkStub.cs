@@ -3,7 +3,7 @@
 // Every request must carry the API key in x-api-key, AES-encrypted with the key of the current or the last minute
 // (else 401), and the terminal's serial number (else 404). Its terminal's rules:
 // - the merchant starts offline and stays so until login; while it is offline the transaction does not move on;
-// - payment and refund start a transaction whose SessionId is the transId; amounts arrive in cents;
+// - payment and refund start a transaction whose SessionId is the transId, with the next STAN; amounts arrive in cents;
 // - each getTerminalData answers with the latest transaction and moves it one step: in progress, then complete;
 // - an amount whose cents end in 51 is declined;
 // - an amount whose cents end in 52 makes the terminal report an error status (1024, Card Error) and never complete;
@@ -103,6 +103,7 @@ namespace PayXCloudLinkStub
                     this.amount = long.Parse((string)body["amount"]);
                     this.surcharge = long.Parse((string)body["surcharge"] ?? "0");
                     this.step = 0;
+                    this.stan++;
                     return (200, new { status = "Accepted", transId = this.sessionId });
                 case "print":
                     this.Prints.Add((string)body["printData"]);
@@ -132,7 +133,6 @@ namespace PayXCloudLinkStub
             if (this.sessionId != null && this.merchantMode == "online" && !this.unresponsive && !error && this.step < 2)
             {
                 this.step++;
-                this.stan += this.step == 2 ? 1 : 0;
             }
 
             bool complete = this.step == 2;
