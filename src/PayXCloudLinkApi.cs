@@ -372,6 +372,13 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
                 var terminalDataResponse = GetTerminalData(argument.IbisTxnRef, argument.IsRecovery, out outRespError);
 
+                if (terminalDataResponse == null)
+                {
+                    ibisResponse.IsRecovery = argument.IsRecovery;
+                    ibisResponse.ErrorMsg = outRespError;
+                    break;
+                }
+
                 ibisResponse.IsTransactionComplete = terminalDataResponse.IsComplete;
                 ibisResponse.IsRecovery = argument.IsRecovery;
 
@@ -640,9 +647,16 @@ namespace WelraRix.Eftpos.PayXCloudLink
             }
             else
             {
-                var errResponse = JsonConvert.DeserializeObject<Models.PayX.ErrorResponse>(response.Content);
+                Models.PayX.ErrorResponse errResponse = null;
+                try
+                {
+                    errResponse = JsonConvert.DeserializeObject<Models.PayX.ErrorResponse>(response.Content);
+                }
+                catch (JsonException)
+                {
+                }
 
-                string failedMsg = $"The response from PayX was not successful.{Environment.NewLine}Uri:{uri}{Environment.NewLine}Error:{errResponse.error}.StatusCode :{response.StatusCode}({response.StatusDescription})";
+                string failedMsg = $"The response from PayX was not successful.{Environment.NewLine}Uri:{uri}{Environment.NewLine}Error:{errResponse?.error}.StatusCode :{response.StatusCode}({response.StatusDescription})";
 
                 return CreateErrorResponse(new Exception(failedMsg), response.StatusCode);
             }

@@ -35,7 +35,7 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
         }
 
         [Fact]
-        public void WrongApiKey_GivesTheServiceErrorAndUnauthorized()
+        public void WrongApiKey_GivesTheServiceError_ForARequestAndForAPoll()
         {
             using (var session = new StubSession(apiKey: "wrong-key"))
             {
@@ -44,6 +44,11 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
                 Assert.Equal(HttpStatusCode.Unauthorized, outcome.StatusCode);
                 Assert.Contains("Error:Invalid API key", outcome.ErrorMsg);
                 Assert.False(outcome.IsTransactionComplete);
+
+                var recovered = session.Run(c => c.Recover("SALE-1"));
+
+                Assert.True(recovered.IsRecovery);
+                Assert.Contains("Error:Invalid API key", recovered.ErrorMsg);
             }
         }
     }
