@@ -372,15 +372,15 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
                 var terminalDataResponse = GetTerminalData(argument.IbisTxnRef, argument.IsRecovery, out outRespError);
 
+                ibisResponse.IsRecovery = argument.IsRecovery;
+
                 if (terminalDataResponse == null)
                 {
-                    ibisResponse.IsRecovery = argument.IsRecovery;
                     ibisResponse.ErrorMsg = outRespError;
                     break;
                 }
 
                 ibisResponse.IsTransactionComplete = terminalDataResponse.IsComplete;
-                ibisResponse.IsRecovery = argument.IsRecovery;
 
                 OnLog(JsonConvert.SerializeObject(terminalDataResponse), argument.IsRecovery);
 
