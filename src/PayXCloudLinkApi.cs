@@ -352,7 +352,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
             var stopwatch = Stopwatch.StartNew();
 
             var waitForResponse = true;
-            bool dalRequestSent = false;
+            bool logonRequestSent = false;
             int dotCount = 0;
 
             var ibisResponse = new IbisResponse { IbisTxnRef = argument.IbisTxnRef };
@@ -454,7 +454,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
                             waitForResponse = false;
 
-                            dalRequestSent = true;
+                            logonRequestSent = true;
 
                             break;
                         }
@@ -470,9 +470,9 @@ namespace WelraRix.Eftpos.PayXCloudLink
                         waitForResponse = true;
                     }
 
-                    if (!dalRequestSent)
+                    if (!logonRequestSent)
                     {
-                        dalRequestSent = RunDoLogon(ibisResponse, terminalDataResponse, argument.IsRecovery);
+                        logonRequestSent = RunDoLogon(ibisResponse, terminalDataResponse, argument.IsRecovery);
                     }
 
                     if (waitForResponse && argument.UseTimeout)
@@ -526,7 +526,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
         private bool RunDoLogon(IbisResponse initialResponse, TerminalDataResponse terminalDataResponse, bool isRecovery)
         {
             OnLog("Checking MerchantList", isRecovery);
-            string doLogOutErrorMsg = "";
+            string logonErrorMsg = "";
             bool restartDataLogon = true;
 
             if (terminalDataResponse.merchantList == null)
@@ -558,21 +558,21 @@ namespace WelraRix.Eftpos.PayXCloudLink
             {
                 initialResponse.TransactionResponse = "Attempting login";
 
-                var merchantListResponse = DoMerchantList(isRecovery, out doLogOutErrorMsg);
+                var merchantListResponse = DoMerchantList(isRecovery, out logonErrorMsg);
 
                 if (merchantListResponse == null)
                 {
-                    OnLog(doLogOutErrorMsg, isRecovery);
-                    initialResponse.TransactionResponse = initialResponse.TransactionResponse + " : " + doLogOutErrorMsg;
+                    OnLog(logonErrorMsg, isRecovery);
+                    initialResponse.TransactionResponse = initialResponse.TransactionResponse + " : " + logonErrorMsg;
                 }
                 else
                 {
-                    var response = DoLogin(isRecovery, out doLogOutErrorMsg);
+                    var response = DoLogin(isRecovery, out logonErrorMsg);
 
                     if (response == null)
                     {
-                        OnLog(doLogOutErrorMsg, isRecovery);
-                        initialResponse.TransactionResponse = initialResponse.TransactionResponse + " : " + doLogOutErrorMsg;
+                        OnLog(logonErrorMsg, isRecovery);
+                        initialResponse.TransactionResponse = initialResponse.TransactionResponse + " : " + logonErrorMsg;
                     }
                     else
                     {
