@@ -208,9 +208,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     merchant = this.MerchantId
                 };
 
-                var response = ExecutePostRequest(request, "refund", false);
-
-                return response;
+                return ExecutePostRequest(request, "refund", false);
             }
             catch (Exception ex)
             {
@@ -233,9 +231,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     merchant = this.MerchantId
                 };
 
-                var response = ExecutePostRequest(request, "payment", false);
-
-                return response;
+                return ExecutePostRequest(request, "payment", false);
             }
             catch (Exception ex)
             {
@@ -253,9 +249,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     printData = printData
                 };
 
-                var response = ExecutePostRequest(request, "print", isRecovery);
-
-                return response;
+                return ExecutePostRequest(request, "print", isRecovery);
             }
             catch (Exception ex)
             {
@@ -685,9 +679,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 ICryptoTransform encryptor = myAes.CreateEncryptor(myAes.Key, myAes.IV);
 
                 byte[] bytes = Encoding.UTF8.GetBytes(ApiKey);
-                string encryptedApiKey = Convert.ToBase64String(encryptor.TransformFinalBlock(bytes, 0, bytes.Length));
-
-                return encryptedApiKey;
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(bytes, 0, bytes.Length));
             }
         }
 
@@ -726,11 +718,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
             }
 
-            var rawText = sb.ToString();
-
-            var receiptFmtedText = System.Net.WebUtility.HtmlDecode(rawText);
-
-            return receiptFmtedText;
+            return System.Net.WebUtility.HtmlDecode(sb.ToString());
         }
     }
 }
